@@ -134,18 +134,15 @@ namespace FirewallChecker
                         // the endpoints to try for this rule, separated by |
                         List<string> testUrls = new List<string>();
                         XmlAttribute urlAttr = ruleNode.Attributes["TestURL"];
-                        // A missing TestURL is not reported and leaves the rule with no endpoints.
-                        // checkURL then returns true for it without making any request.
-                        if (urlAttr != null)
+                        // A missing TestURL is reported like an empty one, so no rule is left
+                        // without endpoints.
+                        string urlValue = urlAttr != null ? urlAttr.Value : "";
+                        if (string.IsNullOrWhiteSpace(urlValue))
                         {
-                            string urlValue = urlAttr.Value;
-                            if (string.IsNullOrWhiteSpace(urlValue))
-                            {
-                                xmlError = true;
-                                errorMessages += "*** TestURL " + ruleName + " is empty or missing" + Environment.NewLine;
-                            }
-                            testUrls.AddRange(urlValue.Split('|'));
+                            xmlError = true;
+                            errorMessages += "*** TestURL " + ruleName + " is empty or missing" + Environment.NewLine;
                         }
+                        testUrls.AddRange(urlValue.Split('|'));
 
                         // the name shown for this rule
                         string displayUrl = "";
@@ -247,9 +244,7 @@ namespace FirewallChecker
                         {
                             output.Write("{0} ", value);
                         }
-                        // Prints the first recorded status code, not the code of the endpoint that
-                        // passed.
-                        output.Write("!= {0} ", (int)urlchecker.statusCode[0]);
+                        output.Write("!= {0} ", (int)urlchecker.statusCode[urlchecker.statusCode.Count - 1]);
                         output.Write(Environment.NewLine);
 
                         int i = 0;
@@ -273,7 +268,7 @@ namespace FirewallChecker
                     {
                         Console.Write("{0} ", value);
                     }
-                    Console.Write("!= {0} ", (int)urlchecker.statusCode[0]);
+                    Console.Write("!= {0} ", (int)urlchecker.statusCode[urlchecker.statusCode.Count - 1]);
                     Console.Write(Environment.NewLine);
                     int i = 0;
                     foreach (string value in urlchecker.Message)
@@ -297,7 +292,7 @@ namespace FirewallChecker
                         {
                             output.Write("{0} ", value);
                         }
-                        output.Write("!= {0} ", (int)urlchecker.statusCode[0]);
+                        output.Write("!= {0} ", (int)urlchecker.statusCode[urlchecker.statusCode.Count - 1]);
                         output.Write(Environment.NewLine);
                         int i = 0;
                         foreach (string value in urlchecker.Message)
@@ -322,7 +317,7 @@ namespace FirewallChecker
                     {
                         Console.Write("{0} ", value);
                     }
-                    Console.Write("!= {0} ", (int)urlchecker.statusCode[0]);
+                    Console.Write("!= {0} ", (int)urlchecker.statusCode[urlchecker.statusCode.Count - 1]);
                     Console.Write(Environment.NewLine);
                     int i = 0;
                     foreach (string value in urlchecker.Message)
@@ -432,6 +427,7 @@ namespace FirewallChecker
                 }
                 else
                 {
+                    ReturnedOK = true;
                     break;
                 }
             }

@@ -70,7 +70,7 @@ namespace FirewallChecker
             };
         /// <summary>
         /// Filled in by readParameters before anything else runs. Values keep whatever case they
-        /// were typed in, except fwdefpath, which is lowercased.
+        /// were typed in.
         /// </summary>
         public static bool debug = false;
         public static string debugPath = "";
@@ -245,9 +245,7 @@ namespace FirewallChecker
                         fwdefpathID = true;
                         if (byParse.Length == 2 && !string.IsNullOrWhiteSpace(byParse[1]))
                         {
-                            // The path is lowercased before the existence check. That is harmless
-                            // on case-insensitive Windows file systems.
-                            fwdefpath = byParse[1].ToLower();
+                            fwdefpath = byParse[1];
                             if ( !File.Exists(fwdefpath) )
                             {
                                 Console.Error.WriteLine("*** Parameter {0} : File doesn't exist ", arg);
@@ -290,9 +288,9 @@ namespace FirewallChecker
 
             if(!fwdefpathID)
             {
-                // The default file name is relative, so it resolves against the current working
-                // directory.
-                fwdefpath = FWDefinitonxml;
+                // The default file is the one shipped beside the executable, wherever it is
+                // started from.
+                fwdefpath = Path.Combine(AppContext.BaseDirectory, FWDefinitonxml);
                 if (!File.Exists(fwdefpath))
                 {
                     Console.Error.WriteLine("*** Parameter {0} : File doesn't exist ", fwdefpath);
