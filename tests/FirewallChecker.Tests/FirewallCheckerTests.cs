@@ -114,8 +114,7 @@ namespace FirewallChecker.Tests
             using (TestListener endpoint = new TestListener(head => TestListener.Answer(200, "")))
             {
                 string folder = Directory.CreateDirectory(Path.Combine(Run.TempFolder(), "Rules")).FullName;
-                string defs = Path.Combine(folder, "Defs.xml");
-                File.Move(Run.Definition(folder, $"<Group Name=\"G\"><FirewallRule TestURL=\"{endpoint.Url}/\" DisplayURL=\"local\" ExpectedStatus=\"200\" /></Group>"), defs);
+                string defs = Run.Definition(folder, $"<Group Name=\"G\"><FirewallRule TestURL=\"{endpoint.Url}/\" DisplayURL=\"local\" ExpectedStatus=\"200\" /></Group>", "Defs.xml");
 
                 (int code, string output) = Run.Program(folder, "/workspaceid:w", "/FWDefPath:" + defs);
                 Assert.Equal(0, code);

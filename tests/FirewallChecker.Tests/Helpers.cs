@@ -41,9 +41,9 @@ namespace FirewallChecker.Tests
         }
 
         // buildTestList reads the root as the second node, so the declaration comes first.
-        public static string Definition(string folder, string groups)
+        public static string Definition(string folder, string groups, string name = "defs.xml")
         {
-            string path = Path.Combine(folder, "defs.xml");
+            string path = Path.Combine(folder, name);
             File.WriteAllText(path, "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<FirewallDefinition>\n" + groups + "\n</FirewallDefinition>\n");
             return path;
         }
