@@ -90,11 +90,16 @@ namespace FirewallChecker
             using (XmlReader reader = XmlReader.Create(FWdefinitionPath, settings))
             {
                 fwDoc.Load(reader);
-                foreach (XmlNode groupNode in fwDoc.ChildNodes[1])
+                foreach (XmlNode groupNode in fwDoc.DocumentElement)
                 {
-                    // A group without a Name attribute throws NullReferenceException here rather
-                    // than being collected into errorMessages.
-                    TestData group = new TestData(groupNode.Attributes["Name"].Value);
+                    // A group without a Name attribute is collected into errorMessages like a bad rule.
+                    XmlAttribute nameAttr = groupNode.Attributes["Name"];
+                    if (nameAttr == null)
+                    {
+                        xmlError = true;
+                        errorMessages += "*** Name of a Group is missing" + Environment.NewLine;
+                    }
+                    TestData group = new TestData(nameAttr != null ? nameAttr.Value : "");
                     // The rule number counts from 1 within each group, so error messages point to
                     // "FirewallRule #3" in a given group.
                     int ruleNumber = 0;
@@ -361,9 +366,11 @@ namespace FirewallChecker
                 }
                 catch (Exception ex)
                 {
+                    // This endpoint fails, and the next one is still tried.
                     URL_test.Message.Add(ex.Message);
                     URL_test.statusCode.Add(HttpStatusCode.NotFound);
-                    return false;
+                    ReturnedOK = false;
+                    continue;
                 }
 
                 try
@@ -384,7 +391,8 @@ namespace FirewallChecker
                     Console.WriteLine(ex.Message);
                     URL_test.Message.Add(ex.Message);
                     URL_test.statusCode.Add(HttpStatusCode.NotFound);
-                    return false;
+                    ReturnedOK = false;
+                    continue;
 
                 }
 

@@ -5,9 +5,9 @@ using System.Linq;
 namespace FirewallChecker
 {
     /// <summary>
-    /// Console entry point. Exit codes: 0 when every rule verifies, 1 for bad arguments or any
-    /// failed rule, 2 when the proxy address cannot be used, 3 when the output file cannot be
-    /// opened.
+    /// Console entry point. Exit codes: 0 when every rule verifies, 1 for bad arguments, a bad
+    /// definition file or any failed rule, 2 when the proxy address cannot be used, 3 when the
+    /// output file cannot be opened.
     /// </summary>
     class Program
     {
@@ -116,9 +116,6 @@ namespace FirewallChecker
             {
                 try
                 {
-                    // Only this branch catches exceptions from the constructor. An error in the
-                    // definition file is thrown from both constructors, so on the path without a
-                    // proxy it is unhandled and ends the process.
                     ourl = new OMSUrlChecker(username,password,proxyAddress,fwdefpath);
                 }
                 catch (Exception ex)
@@ -129,7 +126,16 @@ namespace FirewallChecker
             }
             else
             {
-                ourl = new OMSUrlChecker(fwdefpath);
+                try
+                {
+                    // An error in the definition file is reported, not left to end the process.
+                    ourl = new OMSUrlChecker(fwdefpath);
+                }
+                catch (Exception ex)
+                {
+                    Console.Error.WriteLine(ex.Message);
+                    return 1;
+                }
             }
             // Verify all the URls
             verified = ourl.checkAllURls(output,workSpaceId,debug);
@@ -185,7 +191,7 @@ namespace FirewallChecker
                 char[] splitchar = { ':' };
                 string[] byParse = arg.Trim().Split(splitchar,2,StringSplitOptions.RemoveEmptyEntries);
                 // Option names match in any case; /WorkSpaceID: and /workspaceid: are the same.
-                switch( byParse[0].ToLower() )
+                switch( byParse.Length > 0 ? byParse[0].ToLower() : "" )
                 {
                     case "/workspaceid":
                         if ( byParse.Length == 2 && !string.IsNullOrWhiteSpace(byParse[1]) )

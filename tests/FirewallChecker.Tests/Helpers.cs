@@ -40,7 +40,6 @@ namespace FirewallChecker.Tests
             return Directory.CreateTempSubdirectory("fwcheck").FullName;
         }
 
-        // buildTestList reads the root as the second node, so the declaration comes first.
         public static string Definition(string folder, string groups, string name = "defs.xml")
         {
             string path = Path.Combine(folder, name);
