@@ -234,51 +234,51 @@ namespace FirewallChecker
             return good;
         }
         // Print the results of the URL test
-        internal void PrintResults(bool success,URLData urlchecker,StreamWriter output,bool debug)
+        internal void PrintResults(bool success,URLData url,StreamWriter output,bool debug)
         {
             if( success )
             {
 
                 if (output != null)
                 {
-                    output.WriteLine("   SUCCESS {0}", urlchecker.DisplayURL);
+                    output.WriteLine("   SUCCESS {0}", url.DisplayURL);
                     if (debug)
                     {
                         output.Write("    Expected Status Code ");
-                        foreach (int value in urlchecker.expectedStatus)
+                        foreach (int value in url.expectedStatus)
                         {
                             output.Write("{0} ", value);
                         }
-                        output.Write("!= {0} ", (int)urlchecker.statusCode[urlchecker.statusCode.Count - 1]);
+                        output.Write("!= {0} ", (int)url.statusCode[url.statusCode.Count - 1]);
                         output.Write(Environment.NewLine);
 
                         int i = 0;
                         // Pairs each message with its endpoint by position. checkURL can add two
                         // status codes per endpoint, so statusCode and Message do not line up one
                         // to one.
-                        foreach (string value in urlchecker.Message)
+                        foreach (string value in url.Message)
                         {
-                            output.WriteLine(urlchecker.URL[i]);
+                            output.WriteLine(url.URL[i]);
                             i++;
                             output.WriteLine(value);
                         }
                     }
                 }
 
-                Console.WriteLine("   SUCCESS {0}", urlchecker.DisplayURL);
+                Console.WriteLine("   SUCCESS {0}", url.DisplayURL);
                 if (debug)
                 {
                     Console.Write("    Expected Status Code ");
-                    foreach (int value in urlchecker.expectedStatus)
+                    foreach (int value in url.expectedStatus)
                     {
                         Console.Write("{0} ", value);
                     }
-                    Console.Write("!= {0} ", (int)urlchecker.statusCode[urlchecker.statusCode.Count - 1]);
+                    Console.Write("!= {0} ", (int)url.statusCode[url.statusCode.Count - 1]);
                     Console.Write(Environment.NewLine);
                     int i = 0;
-                    foreach (string value in urlchecker.Message)
+                    foreach (string value in url.Message)
                     {
-                        Console.WriteLine(urlchecker.URL[i]);
+                        Console.WriteLine(url.URL[i]);
                         i++;
                         Console.WriteLine(value);
                     }
@@ -289,20 +289,20 @@ namespace FirewallChecker
                 ConsoleColor curColor = System.Console.ForegroundColor;
                 if (output != null)
                 {
-                    output.WriteLine("   FAIL {0}", urlchecker.DisplayURL);
+                    output.WriteLine("   FAIL {0}", url.DisplayURL);
                     if (debug)
                     {
                         output.Write("    Expected Status Code ");
-                        foreach (int value in urlchecker.expectedStatus)
+                        foreach (int value in url.expectedStatus)
                         {
                             output.Write("{0} ", value);
                         }
-                        output.Write("!= {0} ", (int)urlchecker.statusCode[urlchecker.statusCode.Count - 1]);
+                        output.Write("!= {0} ", (int)url.statusCode[url.statusCode.Count - 1]);
                         output.Write(Environment.NewLine);
                         int i = 0;
-                        foreach (string value in urlchecker.Message)
+                        foreach (string value in url.Message)
                         {
-                            output.WriteLine(urlchecker.URL[i]);
+                            output.WriteLine(url.URL[i]);
                             i++;
                             output.WriteLine(value);
                         }
@@ -313,21 +313,21 @@ namespace FirewallChecker
                 // Only the console FAIL line is shown in red. The colour is restored right after,
                 // so later output keeps the user's colour.
                 System.Console.ForegroundColor = ConsoleColor.Red;
-                Console.WriteLine("   FAIL {0}", urlchecker.DisplayURL);
+                Console.WriteLine("   FAIL {0}", url.DisplayURL);
                 System.Console.ForegroundColor = curColor;
                 if (debug)
                 {
                     Console.Write("    Expected Status Code ");
-                    foreach (int value in urlchecker.expectedStatus)
+                    foreach (int value in url.expectedStatus)
                     {
                         Console.Write("{0} ", value);
                     }
-                    Console.Write("!= {0} ", (int)urlchecker.statusCode[urlchecker.statusCode.Count - 1]);
+                    Console.Write("!= {0} ", (int)url.statusCode[url.statusCode.Count - 1]);
                     Console.Write(Environment.NewLine);
                     int i = 0;
-                    foreach (string value in urlchecker.Message)
+                    foreach (string value in url.Message)
                     {
-                        Console.WriteLine(urlchecker.URL[i]);
+                        Console.WriteLine(url.URL[i]);
                         i++;
                         Console.WriteLine(value);
                     }
@@ -348,7 +348,7 @@ namespace FirewallChecker
             // Loop thru all the URLs we have in the list - they are to be different endpoints
             // that the URL has - continue to loop until we find the first one that succeeds.
             // this means not all endpoints need to be accessible
-            foreach (string incommingReq in URL_test.URL)
+            foreach (string endpointUrl in URL_test.URL)
             {
                 String content = "";
                 HttpWebRequest testedweb = null;
@@ -357,7 +357,7 @@ namespace FirewallChecker
 
                 try
                 {
-                    testedweb = (HttpWebRequest)WebRequest.Create(incommingReq);
+                    testedweb = (HttpWebRequest)WebRequest.Create(endpointUrl);
                     // Redirects are followed, so the status compared is the status of the final
                     // response.
                     testedweb.AllowAutoRedirect = true;

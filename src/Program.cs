@@ -73,7 +73,7 @@ namespace FirewallChecker
         /// were typed in.
         /// </summary>
         public static bool debug = false;
-        public static string debugPath = "";
+        public static string outputPath = "";
         public static string workSpaceId = "";
         public static string proxyAddress = "";
         public static string username = "";
@@ -95,17 +95,17 @@ namespace FirewallChecker
             }
 
             StreamWriter output = null;
-            if (!string.IsNullOrWhiteSpace(debugPath))
+            if (!string.IsNullOrWhiteSpace(outputPath))
             {
                 try
                 {
                     // The file is created or overwritten, and all results are then written to it
                     // as well as to the console.
-                    output = new StreamWriter(debugPath);
+                    output = new StreamWriter(outputPath);
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine("Error opening file : {0}", debugPath);
+                    Console.WriteLine("Error opening file : {0}", outputPath);
                     Console.WriteLine(ex.Message);
                     return 3;
                 }
@@ -180,7 +180,7 @@ namespace FirewallChecker
         {
             bool paramsOK = true;
             bool workspaceFound = false;
-            bool fwdefpathID = false;
+            bool fwdefpathFound = false;
 
 
             if (args.Length < 1)
@@ -248,7 +248,7 @@ namespace FirewallChecker
                         break;
 
                     case "/fwdefpath":
-                        fwdefpathID = true;
+                        fwdefpathFound = true;
                         if (byParse.Length == 2 && !string.IsNullOrWhiteSpace(byParse[1]))
                         {
                             fwdefpath = byParse[1];
@@ -268,7 +268,7 @@ namespace FirewallChecker
                     case "/path":
                         if (byParse.Length == 2 && !string.IsNullOrWhiteSpace(byParse[1]))
                         {
-                            debugPath = byParse[1];
+                            outputPath = byParse[1];
                         }
                         else
                         {
@@ -292,7 +292,7 @@ namespace FirewallChecker
                 paramsOK = false;
             }
 
-            if(!fwdefpathID)
+            if(!fwdefpathFound)
             {
                 // The default file is the one shipped beside the executable, wherever it is
                 // started from.
