@@ -286,7 +286,6 @@ namespace FirewallChecker
             }
             else
             {
-                ConsoleColor curColor = System.Console.ForegroundColor;
                 if (output != null)
                 {
                     output.WriteLine("   FAIL {0}", url.DisplayURL);
@@ -309,7 +308,7 @@ namespace FirewallChecker
                     }
                 }
 
-                curColor = System.Console.ForegroundColor;
+                ConsoleColor curColor = System.Console.ForegroundColor;
                 // Only the console FAIL line is shown in red. The colour is restored right after,
                 // so later output keeps the user's colour.
                 System.Console.ForegroundColor = ConsoleColor.Red;
@@ -439,9 +438,7 @@ namespace FirewallChecker
                     break;
                 }
             }
-            {
-                return ReturnedOK;
-            }
+            return ReturnedOK;
 
 
         }

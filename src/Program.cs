@@ -15,7 +15,7 @@ namespace FirewallChecker
         const string FWDefinitonxml = "FirewallDefinition.xml";
         /// <summary>
         /// Help text printed whenever the arguments do not parse. It is kept by hand, so the
-        /// version line and option list must be updated together with version and readParameters.
+        /// option list must be updated together with readParameters.
         /// </summary>
         private static readonly string[] sdoc =
             {
@@ -25,7 +25,7 @@ namespace FirewallChecker
                 "                    [/password:<proxy password>]",
                 "                    [/debug:]",
                 "                    [/path:<output file path>]",
-                " Version: 1.0.4",
+                " Version: " + version,
                 "",
                 " This utility checks that the required URLs can be accessed from this computer",
                 " If there are problems accessing the URL an error will be generated with the ",
